@@ -13,20 +13,20 @@ using Xunit;
 // rising long line becomes a falling short line at the mirrored prices.
 public class XTraderTests
 {
-	// Two reversal lows: 98 at bar 2 (close 98.5) and 99.5 at bar 8 (close at bar 7 100.25), so
-	// the long line anchors on bar 8: base 98 + 0.25 per bar from bar 2, TwoPoint zone edge
-	// 98.5 + 0.35 per bar, capped at 1.5 above the base (2 x the wider anchor gap 0.75).
+	// Two reversal lows, 98 at bar 2 (close 98.5) and 99.5 at bar 8 (close at bar 7 100.25),
+	// anchor the long line on bar 8; bar 9 rises. Base 98 + 0.25 per bar from bar 2, TwoPoint
+	// zone edge 98.5 + 0.35 per bar, capped at 1.5 above the base (2 x the wider gap 0.75).
 	static readonly double[] Prefix =
 	{
 		100, 100.5, 99.5, 100.25,   100.25, 100.5, 99, 99.25,   99.25, 99.5, 98, 98.5,
 		98.5, 100, 98.25, 99.75,    99.75, 101, 99.5, 100.75,   100.75, 102, 100.5, 101.75,
 		101.75, 102, 100.75, 101,   101, 101.25, 99.75, 100.25, 100.25, 101.5, 99.5, 101.25,
+		101.25, 102.5, 101, 102.25,
 	};
-	const double Up9 = 101.25;	// open of the up bar 9 below, which every case starts with
 
 	static List<Bar> Rising(params double[] tail)
 	{
-		double[] v = Prefix.Concat(new[] { Up9, 102.5, 101, 102.25 }).Concat(tail).ToArray();
+		double[] v = Prefix.Concat(tail).ToArray();
 		return Enumerable.Range(0, v.Length / 4)
 			.Select(i => new Bar(new DateTime(2026, 12, 14, 9, 30, 0).AddMinutes(5 * i), v[4 * i], v[4 * i + 1], v[4 * i + 2], v[4 * i + 3]))
 			.ToList();
