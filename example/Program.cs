@@ -54,9 +54,9 @@ List<Bar> bars = File.ReadLines(args[0]).Skip(1).Where(line => line.Trim().Lengt
 Console.WriteLine($"{indicator.DisplayName} {indicator.IndicatorVersion} {indicator.IndicatorAuthor}");
 indicator.Start(bars, tick, live);
 
-string Plot(Series<double> series, int bar)
+string Plot(Series<double> series, int ago)
 {
-	double value = series[indicator.CurrentBar - bar];
+	double value = series[ago];
 	return double.IsNaN(value) ? "-" : value.ToString("0.#####");
 }
 
@@ -66,8 +66,8 @@ for (int bar = 0; bar <= indicator.CurrentBar; bar++)
 	int ago = indicator.CurrentBar - bar;
 	string back = indicator.BackBrushes[ago] is SolidColorBrush brush ? $" | {brush.Color} {brush.Opacity:0.##}" : "";
 	Console.WriteLine($"{bar} {indicator.Time[ago]:yyyy-MM-dd HH:mm:ss} {indicator.Open[ago]} {indicator.High[ago]} {indicator.Low[ago]} {indicator.Close[ago]} | "
-		+ $"{Plot(indicator.Signal, bar)} {Plot(indicator.LongTrend, bar)} {Plot(indicator.LongZoneTopPlot, bar)} "
-		+ $"{Plot(indicator.ShortTrend, bar)} {Plot(indicator.ShortZoneBotPlot, bar)}{back}");
+		+ $"{Plot(indicator.Signal, ago)} {Plot(indicator.LongTrend, ago)} {Plot(indicator.LongZoneTopPlot, ago)} "
+		+ $"{Plot(indicator.ShortTrend, ago)} {Plot(indicator.ShortZoneBotPlot, ago)}{back}");
 }
 
 Console.WriteLine("drawings:");
