@@ -225,12 +225,12 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			if (CurrentBar < 2)
 				return;
 
-			// True only under OnBarClose. Then the bar being processed has already closed, so work
+			// True only under OnBarClose. Then the bar being processed has already closed, so closedAgo
 			// is 0 and there is no forming bar to keep live.
-			bool liveChart = Calculate == Calculate.OnBarClose;
+			bool onBarClose = Calculate == Calculate.OnBarClose;
 
 			// Set on the forming bar - keep priced plots live, nothing else changes
-			if (!liveChart && !IsFirstTickOfBar)
+			if (!onBarClose && !IsFirstTickOfBar)
 			{
 				// Intra-bar ticks under other Calculate modes only re-project the lines onto the
 				// forming bar; pivots and latches change once per bar, on its first tick.
@@ -240,32 +240,32 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 			// Every pivot, reversal and break is READ from bars that are closed. Outside
 			// OnBarClose the forming bar must therefore never be the anchor itself.
-			int work = liveChart ? 0 : 1;     // newest CLOSED bar
+			int closedAgo = onBarClose ? 0 : 1;     // newest CLOSED bar
 			// Absolute index of the closed bar. Pivots, anchors and line projections all use
-			// absolute indexes, while series reads use the bars-ago offset work.
-			int bar  = CurrentBar - work;
+			// absolute indexes, while series reads use the bars-ago offset closedAgo.
+			int bar  = CurrentBar - closedAgo;
 			if (bar < 1)
 				return;
 
 			// The signal plot is cleared for this bar before any rule below can set it to +1 or
 			// -1, so a stale value never survives a recalculated bar.
 			Values[0][0] = 0.0;
-			if (work > 0)
-				Values[0][work] = 0.0;
+			if (closedAgo > 0)
+				Values[0][closedAgo] = 0.0;
 
 			// --- 1. Direction of the bar itself ------------------------------------
-			int dir = BarDir(work);
+			int dir = BarDir(closedAgo);
 
 			// --- 2. Confirmed pivot: a flip that has itself CLOSED -----------------
-			XPivot pivorL = null, pivorH = null;
+			XPivot pivotL = null, pivotH = null;
 			// A pivot needs a real flip from the previous non-flat bar. Example: a down bar, then
 			// a doji, then an up bar gives a low pivot, and the scan range covers the doji.
 			if (dir != 0 && lastDir != 0 && lastDirBar >= 0)
 			{
 				// The scan runs from the last bar of the old direction through the flip bar, so
 				// the extreme can sit on either of them.
-				if (lastDir == -1 && dir == 1) pivorL = MakePivot(lastDirBar, bar, isLow: true);
-				else if (lastDir == 1 && dir == -1) pivorH = MakePivot(lastDirBar, bar, isLow: false);
+				if (lastDir == -1 && dir == 1) pivotL = MakePivot(lastDirBar, bar, isLow: true);
+				else if (lastDir == 1 && dir == -1) pivotH = MakePivot(lastDirBar, bar, isLow: false);
 			}
 
 			// --- 5. Did price come back to the zone? -------------------------------
@@ -280,23 +280,23 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				// bar itself can supply the touch. Order matters: a close through the line wins
 				// over a touch, and a deep pierce wins over a touch. A low between touch level +
 				// touchTol and + signalMaxDist leaves the latch as it was.
-				if (Close[work] < LongBaseLine(bar) - breakTol) longTouched = false; // closed through the base line
-				else if (pierceTol > 0 && Low[work] < LongBaseLine(bar) - pierceTol) longTouched = false;	// pierced too deep
-				else if (Low[work] <= LongTouchLevel(bar) + touchTol)	longTouched = true;					// reaching zone, or a wick pass through the band
-				else if (signalMaxDist > 0 && Low[work] > LongTouchLevel(bar) + signalMaxDist) longTouched = false;
+				if (Close[closedAgo] < LongBaseLine(bar) - breakTol) longTouched = false; // closed through the base line
+				else if (pierceTol > 0 && Low[closedAgo] < LongBaseLine(bar) - pierceTol) longTouched = false;	// pierced too deep
+				else if (Low[closedAgo] <= LongTouchLevel(bar) + touchTol)	longTouched = true;					// reaching zone, or a wick pass through the band
+				else if (signalMaxDist > 0 && Low[closedAgo] > LongTouchLevel(bar) + signalMaxDist) longTouched = false;
 				// ^ too far from the zone, revoke the latch
 			}
 			if (shortA != null && shortB != null)
 			{
-				if (Close[work] > ShortBaseLine(bar) + breakTol) shortTouched = false;
-				else if (pierceTol > 0 && High[work] > ShortBaseLine(bar) + pierceTol) shortTouched = false;
-				else if (High[work] >= ShortTouchLevel(bar) - touchTol) shortTouched = true;
-				else if (signalMaxDist > 0 && High[work] < ShortTouchLevel(bar) - signalMaxDist) shortTouched = false;
+				if (Close[closedAgo] > ShortBaseLine(bar) + breakTol) shortTouched = false;
+				else if (pierceTol > 0 && High[closedAgo] > ShortBaseLine(bar) + pierceTol) shortTouched = false;
+				else if (High[closedAgo] >= ShortTouchLevel(bar) - touchTol) shortTouched = true;
+				else if (signalMaxDist > 0 && High[closedAgo] < ShortTouchLevel(bar) - signalMaxDist) shortTouched = false;
 			}
 
 			// --- 3. React to the confirmed pivot against the current lines ---------
-			if (pivorL != null)
-				HandleLowPivot(pivorL, work, bar);
+			if (pivotL != null)
+				HandleLowPivot(pivotL, closedAgo, bar);
 			else if (longA != null && longB != null && BreakOnClose)
 			{
 				// No pivot this bar, but the bar still gets the last word: a close
@@ -304,25 +304,25 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				double lv = LongBaseLine(bar);
 				// Reached only when no low pivot formed this bar; HandleLowPivot makes its own
 				// close check whether or not BreakOnClose is set.
-				if (Close[work] < lv - breakTol)
+				if (Close[closedAgo] < lv - breakTol)
 				{
 					if (DebugPrints)
-						Print(string.Format("[XTRADER] {0} LONG line broken by close {1} < {2}", Time[work], Close[work], lv));
+						Print(string.Format("[XTRADER] {0} LONG line broken by close {1} < {2}", Time[closedAgo], Close[closedAgo], lv));
 					// The floor moves past every pivot recorded so far, so the next line needs two
 					// fresh pivots.
 					BreakLong(lowPivots.Count);
 				}
 			}
 
-			if (pivorH != null)
-				HandleHighPivot(pivorH, work, bar);
+			if (pivotH != null)
+				HandleHighPivot(pivotH, closedAgo, bar);
 			else if (shortA != null && shortB != null && BreakOnClose)
 			{
 				double sv = ShortBaseLine(bar);
-				if (Close[work] > sv + breakTol)
+				if (Close[closedAgo] > sv + breakTol)
 				{
 					if (DebugPrints)
-						Print(string.Format("[XTRADER] {0} SHORT line broken by close {1} > {2}", Time[work], Close[work], sv));
+						Print(string.Format("[XTRADER] {0} SHORT line broken by close {1} > {2}", Time[closedAgo], Close[closedAgo], sv));
 					BreakShort(highPivots.Count);
 				}
 			}
@@ -332,14 +332,14 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			if (dir != 0) { lastDir = dir; lastDirBar = bar; }
 
 			// --- 6. Publish what is drawn
-			PublishPlots(work, bar);
+			PublishPlots(closedAgo, bar);
 			// Must follow PublishPlots: the region is filled between Values[1]/[2] and [3]/[4] as
 			// just written.
-			PaintZones(work);
+			PaintZones(closedAgo);
 
 			// The closed bar was written at offset 1; this also projects the lines onto the
 			// forming bar at offset 0.
-			if (work == 1)
+			if (closedAgo == 1)
 				SyncLivePlots();
 		}
 		
@@ -373,7 +373,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			bool nearZone = signalMaxDist <= 0 || p.Price <= zoneL + signalMaxDist;
 			// A signal needs either a direct touch by the pivot or an earlier latched touch with
 			// the pivot still within Signal Max Distance.
-			bool brokeTL   = touching || (longTouched && nearZone);
+			bool zoneHeld = touching || (longTouched && nearZone);
 			// This uses the close of the flip bar, not the pivot bar, and applies even when
 			// BreakOnClose is off. Checking it first means a pivot that touches but closes through
 			// the line gives no signal.
@@ -396,7 +396,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				return;
 			}
 
-			if (brokeTL)
+			if (zoneHeld)
 			{
 				FireLongSignal(o, bar, p, baseL, zoneL);
 				// A signal keeps the anchors: the pivot is stored, but the line keeps projecting
@@ -459,7 +459,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			bool tooDeep = pierceTol > 0 && p.Price > baseS + pierceTol;
 			// An earlier touch still counts while the reversal formed near enough to the zone.
 			bool nearZone = signalMaxDist <= 0 || p.Price >= zoneS - signalMaxDist;
-			bool brokeTL   = touching || (shortTouched && nearZone);
+			bool zoneHeld = touching || (shortTouched && nearZone);
 			bool closedAbove = Close[o] > baseS + breakTol;
 
 			if (DebugPrints)
@@ -475,7 +475,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				BreakShort(highPivots.Count - 1);
 				TryAnchorShort(bar);
 			}
-			else if (brokeTL)
+			else if (zoneHeld)
 			{
 				FireShortSignal(o, bar, p, baseS, zoneS);
 				shortTouched = false;
@@ -518,10 +518,10 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			// Only the newest pair is tried; older pivots past the floor are never paired with
 			// each other.
 			XPivot a  = lowPivots[count - 2];	// A = older
-			XPivot newb = lowPivots[count - 1];	// B = newer, the one that would close the reversal
+			XPivot b = lowPivots[count - 1];	// B = newer, the one that would close the reversal
 
 			// A B below A can never form a rising line.
-			if (RequireValidSlope && newb.Price < a.Price - breakTol)
+			if (RequireValidSlope && b.Price < a.Price - breakTol)
 			{
 				// The older pivot can never start a line -> skip it
 				longFloor = count - 1;
@@ -531,7 +531,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			// Anchoring resets the latch, so a touch of the previous line cannot cash in on this
 			// one.
 			longA		= a;
-			longB		= newb;
+			longB		= b;
 			longSeq++;
 			longStart	= bar;
 			longTouched	= false;
@@ -539,7 +539,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 			if (DebugPrints)
 				Print(string.Format("[XTRADER] LONG ANCHORED lows {0} / {1}  closes {2} / {3}  bandCap={4}",
-					a.Price, newb.Price, a.Buffer, newb.Buffer, ZoneLimit(a, newb, true)));
+					a.Price, b.Price, a.Buffer, b.Buffer, ZoneLimit(a, b, true)));
 		}
 
 		private void TryAnchorShort(int bar)
@@ -549,16 +549,16 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				return;
 
 			XPivot a  = highPivots[count - 2];
-			XPivot newb = highPivots[count - 1];
+			XPivot b = highPivots[count - 1];
 
-			if (RequireValidSlope && newb.Price > a.Price + breakTol)
+			if (RequireValidSlope && b.Price > a.Price + breakTol)
 			{
 				shortFloor = count - 1;
 				return;
 			}
 
 			shortA		= a;
-			shortB		= newb;
+			shortB		= b;
 			shortSeq++;
 			shortStart	= bar;
 			shortTouched= false;
@@ -566,7 +566,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 			if (DebugPrints)
 				Print(string.Format("[XTRADER] SHORT ANCHORED highs {0} / {1}  closes {2} / {3}  bandCap={4}",
-					a.Price, newb.Price, a.Buffer, newb.Buffer, ZoneLimit(a, newb, false)));
+					a.Price, b.Price, a.Buffer, b.Buffer, ZoneLimit(a, b, false)));
 		}
 
 		// Retire the current long line and walk the search past every pivot that has
@@ -936,13 +936,13 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 			// ----- Buffer zone -------
 			// The close of the last bar before the flip
-			int toAgo = CurrentBar - fromBar;
-			if (toAgo < 0 || toAgo > CurrentBar)
+			int fromAgo = CurrentBar - fromBar;
+			if (fromAgo < 0 || fromAgo > CurrentBar)
 				return null;
 
 			// The buffer is the close of the last bar of the old direction, even when the extreme
 			// itself is on the flip bar.
-			double close = Close[toAgo];
+			double close = Close[fromAgo];
 
 			// A low's buffer cannot sit below its own pivot, nor a high's above it: the
 			// close is clamped to the pivot's extreme.
