@@ -367,8 +367,6 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			// touchTol 2 ticks of 0.25, pivot low 100.50 still touches.
 			bool touching = p.Price <= zoneL + touchTol && !pierced;
 
-			// Too deep a wick breaks the structure.
-			bool tooDeep = pierceTol > 0 && p.Price < baseL - pierceTol;
 			// An earlier touch still counts while the reversal formed near enough to the zone.
 			bool nearZone = signalMaxDist <= 0 || p.Price <= zoneL + signalMaxDist;
 			// A signal needs either a direct touch by the pivot or an earlier latched touch with
@@ -381,7 +379,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 			if (DebugPrints)
 				Print(string.Format("[XTRADER] {0} LONG PIVOT low={1} zoneTop={2} base={3} close={4} | latched={5} inBand={6} nearZone={7} tooDeep={8} closedBelow={9}",
-					Time[o], p.Price, zoneL, baseL, Close[o], longTouched, touching, nearZone, tooDeep, closedBelow));
+					Time[o], p.Price, zoneL, baseL, Close[o], longTouched, touching, nearZone, pierced, closedBelow));
 
 			// a close beyond the base line breaks the trend regardless
 			if (closedBelow)
@@ -403,12 +401,12 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				// from the same pair.
 				longTouched = false;	// consumed - price has to return before it can qualify again
 			}
-			else if (tooDeep || (RequireValidSlope && p.Price < longB.Price - breakTol))
+			else if (pierced || (RequireValidSlope && p.Price < longB.Price - breakTol))
 			{
 				// Did NOT reach the zone and pierced too deep or broke the slope -> structure is broken
 				if (DebugPrints)
 					Print(string.Format("[XTRADER] {0} LONG BROKEN by pivot pivotLow={1} baseLine={2} prevPivot={3} pierced={4} badSlope={5}",
-						Time[o], p.Price, baseL, longB.Price, tooDeep, RequireValidSlope && p.Price < longB.Price - breakTol));
+						Time[o], p.Price, baseL, longB.Price, pierced, RequireValidSlope && p.Price < longB.Price - breakTol));
 				// A lower low than B, beyond breakTol, is only a break while RequireValidSlope is
 				// on; with it off such a pivot falls through and re-anchors a falling line.
 				BreakLong(lowPivots.Count - 1);
@@ -455,8 +453,6 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			bool pierced  = pierceTol > 0 && p.Price > baseS + pierceTol;
 			bool touching = p.Price >= zoneS - touchTol && !pierced;
 
-			// Too deep a wick breaks the structure.
-			bool tooDeep = pierceTol > 0 && p.Price > baseS + pierceTol;
 			// An earlier touch still counts while the reversal formed near enough to the zone.
 			bool nearZone = signalMaxDist <= 0 || p.Price >= zoneS - signalMaxDist;
 			bool zoneHeld = touching || (shortTouched && nearZone);
@@ -464,7 +460,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 
 			if (DebugPrints)
 				Print(string.Format("[XTRADER] {0} SHORT PIVOT high={1} zoneBot={2} base={3} close={4} | latched={5} inBand={6} nearZone={7} tooDeep={8} closedAbove={9}",
-					Time[o], p.Price, zoneS, baseS, Close[o], shortTouched, touching, nearZone, tooDeep, closedAbove));
+					Time[o], p.Price, zoneS, baseS, Close[o], shortTouched, touching, nearZone, pierced, closedAbove));
 
 			// trend breakage / reset logic
 			if (closedAbove)
@@ -480,11 +476,11 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				FireShortSignal(o, bar, p, baseS, zoneS);
 				shortTouched = false;
 			}
-			else if (tooDeep || (RequireValidSlope && p.Price > shortB.Price + breakTol))
+			else if (pierced || (RequireValidSlope && p.Price > shortB.Price + breakTol))
 			{
 				if (DebugPrints)
 					Print(string.Format("[XTRADER] {0} SHORT BROKEN by pivot pivotHigh={1} baseLine={2} prevPivot={3} pierced={4} badSlope={5}",
-						Time[o], p.Price, baseS, shortB.Price, tooDeep, RequireValidSlope && p.Price > shortB.Price + breakTol));
+						Time[o], p.Price, baseS, shortB.Price, pierced, RequireValidSlope && p.Price > shortB.Price + breakTol));
 				BreakShort(highPivots.Count - 1);
 				TryAnchorShort(bar);
 			}
@@ -961,7 +957,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				return bPrice;
 
 			// slope in PRICE per BAR
-			double slope = (bPrice - aPrice) / (double)(bBar - aBar);
+			double slope = (bPrice - aPrice) / (bBar - aBar);
 			return aPrice + slope * (atBar - aBar);
 		}
 
