@@ -53,7 +53,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			get { return State == State.SetDefaults ? Name : "XTrader"; }
 		}
 
-		// --- the recipe: anchor pivots -------------------------------------------------
+		// --- anchor pivots -------------------------------------------------------------
 		private class XPivot
 		{
 			/// <summary>
@@ -253,10 +253,10 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 			if (closedAgo > 0)
 				Values[0][closedAgo] = 0.0;
 
-			// --- 1. Direction of the bar itself ------------------------------------
+			// --- Direction of the bar itself ------------------------------------
 			int dir = BarDir(closedAgo);
 
-			// --- 2. Confirmed pivot: a flip that has itself CLOSED -----------------
+			// --- Confirmed pivot: a flip that has itself CLOSED -----------------
 			XPivot pivotL = null, pivotH = null;
 			// A pivot needs a real flip from the previous non-flat bar. Example: a down bar, then
 			// a doji, then an up bar gives a low pivot, and the scan range covers the doji.
@@ -268,7 +268,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				else if (lastDir == 1 && dir == -1) pivotH = MakePivot(lastDirBar, bar, isLow: false);
 			}
 
-			// --- 5. Did price come back to the zone? -------------------------------
+			// --- Did price come back to the zone? -------------------------------
 			// This is the SIGNAL gate: the reversal only cashes in when the line was
 			// reachable. Measured in price.
 			//
@@ -294,7 +294,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				else if (signalMaxDist > 0 && High[closedAgo] < ShortTouchLevel(bar) - signalMaxDist) shortTouched = false;
 			}
 
-			// --- 3. React to the confirmed pivot against the current lines ---------
+			// --- React to the confirmed pivot against the current lines ---------
 			if (pivotL != null)
 				HandleLowPivot(pivotL, closedAgo, bar);
 			else if (longA != null && longB != null && BreakOnClose)
@@ -327,11 +327,11 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				}
 			}
 
-			// --- 4. Remember this bar's direction ----------------------------------
+			// --- Remember this bar's direction ----------------------------------
 			// Only now - the comparison above needed the PREVIOUS bar's direction.
 			if (dir != 0) { lastDir = dir; lastDirBar = bar; }
 
-			// --- 6. Publish what is drawn
+			// --- Publish what is drawn
 			PublishPlots(closedAgo, bar);
 			// Must follow PublishPlots: the region is filled between Values[1]/[2] and [3]/[4] as
 			// just written.
@@ -784,7 +784,7 @@ namespace NinjaTrader.NinjaScript.Indicators.DorleBex
 				CurrentBar - longB.Bar, longB.Price,
 				LongLineBrush, DashStyleHelper.Dash, LineWidth);
 
-			// plot to see the line
+			// the zone edge as a ray of its own
 			if (ShowZone)
 			{
 				longTopTag = "XT_LTop" + longSeq;
