@@ -100,13 +100,13 @@ namespace NinjaTrader.NinjaScript
 namespace NinjaTrader.NinjaScript.DrawingTools
 {
 	// A drawing on the indicator's chart, at absolute bar numbers. Brush is the line, arrow or
-	// region fill colour; a region also has its outline, its two series and the fill opacity.
+	// region fill colour; a region also has its two series and the fill opacity.
 	public class DrawingObject
 	{
 		public string Tag, Kind;
 		public int StartBar, EndBar;
 		public double StartY, EndY;
-		public Brush Brush, OutlineBrush;
+		public Brush Brush;
 		public Series<double> Series1, Series2;
 		public int Opacity;
 	}
@@ -143,7 +143,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
 		{
 			owner.DrawObjects[tag] = new DrawingObject { Tag = tag, Kind = "region", StartBar = owner.CurrentBar - startBarsAgo,
 				EndBar = owner.CurrentBar - endBarsAgo, Series1 = series1, Series2 = series2, Brush = areaBrush,
-				OutlineBrush = outlineBrush, Opacity = areaOpacity };
+				Opacity = areaOpacity };
 		}
 	}
 }
